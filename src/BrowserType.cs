@@ -1,0 +1,9 @@
+namespace BrowsersExtensions
+{
+    public enum BrowserType
+    {
+        InternetExplorer,
+        MSEdge,
+        Brave
+    }
+}
