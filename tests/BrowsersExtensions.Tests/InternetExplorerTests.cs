@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BrowsersExtensions.Browsers;
+using Microsoft.Win32;
+using Xunit;
+
+namespace BrowsersExtensions.Tests
+{
+#pragma warning disable 618 // InternetExplorer.GetExtensions is obsolete
+    public class InternetExplorerTests : IDisposable
+    {
+        private const string Stats = @"Software\Microsoft\Windows\CurrentVersion\Ext\Stats\";
+        private const string Settings = @"Software\Microsoft\Windows\CurrentVersion\Ext\Settings\";
+        private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
+        private const string ApprovedExtensions = @"Software\Microsoft\Internet Explorer\Approved Extensions";
+        private const string Toolbar = @"Software\Microsoft\Internet Explorer\Toolbar";
+
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "BrowsersExtensionsTests-" + Guid.NewGuid());
+        private readonly List<KeyValuePair<RegistryKey, string>> _keys = new List<KeyValuePair<RegistryKey, string>>();
+
+        public InternetExplorerTests()
+        {
+            Directory.CreateDirectory(_folder);
+        }
+
+        public void Dispose()
+        {
+            foreach (var key in _keys) key.Key.DeleteSubKeyTree(key.Value, false);
+            using (var approved = Registry.CurrentUser.OpenSubKey(ApprovedExtensions, true))
+            using (var toolbar = Registry.LocalMachine.OpenSubKey(Toolbar, true))
+            {
+                foreach (var key in _keys)
+                {
+                    approved?.DeleteValue(Path.GetFileName(key.Value), false);
+                    toolbar?.DeleteValue(Path.GetFileName(key.Value), false);
+                }
+            }
+            Directory.Delete(_folder, true);
+        }
+
+        private RegistryKey Key(RegistryKey root, string path)
+        {
+            _keys.Add(new KeyValuePair<RegistryKey, string>(root, path));
+            return root.CreateSubKey(path);
+        }
+
+        private static bool Exists(RegistryKey root, string path)
+        {
+            using (var key = root.OpenSubKey(path)) return key != null;
+        }
+
+        // An add-on as its installer leaves it: its folder, its CLSID, its Ext\Stats entry and its uninstall entry.
+        private string AddOn(string name, int type)
+        {
+            var clsid = "{" + Guid.NewGuid() + "}";
+            var folder = Path.Combine(_folder, name);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "addon.dll"), string.Empty);
+            File.WriteAllText(Path.Combine(folder, "uninstall.exe"), string.Empty);
+            using (var key = Key(Registry.ClassesRoot, @"CLSID\" + clsid)) key.CreateSubKey("InprocServer32").SetValue(string.Empty, Path.Combine(folder, "addon.dll"));
+            using (var key = Key(Registry.CurrentUser, Stats + clsid)) key.CreateSubKey("iexplore").SetValue("Type", type, RegistryValueKind.DWord);
+            using (var key = Key(Registry.LocalMachine, Uninstall + clsid))
+            {
+                key.SetValue("UninstallString", "\"" + Path.Combine(folder, "uninstall.exe") + "\" /S");
+                key.SetValue("DisplayName", name + clsid);
+            }
+            return clsid;
+        }
+
+        [Fact]
+        public void GetExtensionsListsAddOnsAndToolbars()
+        {
+            var addOn = AddOn("Addon", 3);
+            var hidden = AddOn("Hidden", 1);
+            var toolbar = "{" + Guid.NewGuid() + "}";
+            using (var key = Key(Registry.LocalMachine, @"Software\Classes\CLSID\" + toolbar)) key.SetValue(string.Empty, "Toolbar" + toolbar);
+            using (var key = Registry.LocalMachine.CreateSubKey(Toolbar)) key.SetValue(toolbar, string.Empty);
+
+            var extensions = InternetExplorer.GetExtensions().ToList();
+
+            Assert.Contains(extensions, e => e.Id == addOn && e.Name == "Addon" + addOn && e.Descriptor == string.Empty);
+            Assert.Contains(extensions, e => e.Id == Toolbar && e.Name == "Toolbar" + toolbar && e.Descriptor == toolbar);
+            Assert.DoesNotContain(extensions, e => e.Name == "Hidden" + hidden);
+        }
+
+        [Fact]
+        public void RemoveExtensionDeletesTheAddOnUnlessTheBrowserRuns()
+        {
+            var addOn = AddOn("Addon", 3);
+            var other = AddOn("Other", 2);
+            Key(Registry.CurrentUser, Settings + addOn).Dispose();
+            using (var key = Registry.CurrentUser.CreateSubKey(ApprovedExtensions)) key.SetValue(addOn, new byte[] { 1 });
+            var extension = InternetExplorer.GetExtensions().First(e => e.Id == addOn);
+
+            using (new FakeProcess(_folder, "iexplore"))
+            {
+                Assert.Throws<Exception>(() => InternetExplorer.RemoveExtension(extension));
+            }
+            Assert.True(Directory.Exists(Path.Combine(_folder, "Addon")));
+            Assert.True(Exists(Registry.ClassesRoot, @"CLSID\" + addOn));
+
+            InternetExplorer.RemoveExtension(extension);
+
+            Assert.False(Directory.Exists(Path.Combine(_folder, "Addon")));
+            Assert.False(Exists(Registry.ClassesRoot, @"CLSID\" + addOn));
+            Assert.False(Exists(Registry.CurrentUser, Settings + addOn));
+            Assert.False(Exists(Registry.CurrentUser, Stats + addOn));
+            Assert.False(Exists(Registry.LocalMachine, Uninstall + addOn));
+            Assert.Contains(InternetExplorer.GetExtensions(), e => e.Id == other);
+        }
+    }
+#pragma warning restore 618
+}
