@@ -108,6 +108,7 @@ namespace BrowsersExtensions.Tests
             Assert.False(Exists(Registry.CurrentUser, Settings + addOn));
             Assert.False(Exists(Registry.CurrentUser, Stats + addOn));
             Assert.False(Exists(Registry.LocalMachine, Uninstall + addOn));
+            using (var key = Registry.CurrentUser.OpenSubKey(ApprovedExtensions)) Assert.DoesNotContain(addOn, key.GetValueNames());
             Assert.Contains(InternetExplorer.GetExtensions(), e => e.Id == other);
         }
     }

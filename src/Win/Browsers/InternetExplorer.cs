@@ -3034,7 +3034,7 @@ namespace BrowsersExtensions.Browsers
                             }
                             else
                             {
-                                using (RegistryKey subKey = classesRoot.OpenSubKey(_subKey))
+                                using (RegistryKey subKey = classesRoot.OpenSubKey(_subKey, true))
                                 {
                                     if (subKey != null)
                                     {
