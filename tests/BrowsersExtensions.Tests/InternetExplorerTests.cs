@@ -19,6 +19,7 @@ namespace BrowsersExtensions.Tests
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "BrowsersExtensionsTests-" + Guid.NewGuid());
         private readonly List<KeyValuePair<RegistryKey, string>> _keys = new List<KeyValuePair<RegistryKey, string>>();
+        private readonly List<string> _clsids = new List<string>();
 
         public InternetExplorerTests()
         {
@@ -31,10 +32,10 @@ namespace BrowsersExtensions.Tests
             using (var approved = Registry.CurrentUser.OpenSubKey(ApprovedExtensions, true))
             using (var toolbar = Registry.LocalMachine.OpenSubKey(Toolbar, true))
             {
-                foreach (var key in _keys)
+                foreach (var clsid in _clsids)
                 {
-                    approved?.DeleteValue(Path.GetFileName(key.Value), false);
-                    toolbar?.DeleteValue(Path.GetFileName(key.Value), false);
+                    approved?.DeleteValue(clsid, false);
+                    toolbar?.DeleteValue(clsid, false);
                 }
             }
             Directory.Delete(_folder, true);
@@ -52,9 +53,15 @@ namespace BrowsersExtensions.Tests
         }
 
         // An add-on as its installer leaves it: its folder, its CLSID, its Ext\Stats entry and its uninstall entry.
+        private string NewClsid()
+        {
+            _clsids.Add("{" + Guid.NewGuid() + "}");
+            return _clsids.Last();
+        }
+
         private string AddOn(string name, int type)
         {
-            var clsid = "{" + Guid.NewGuid() + "}";
+            var clsid = NewClsid();
             var folder = Path.Combine(_folder, name);
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, "addon.dll"), string.Empty);
@@ -74,7 +81,7 @@ namespace BrowsersExtensions.Tests
         {
             var addOn = AddOn("Addon", 3);
             var hidden = AddOn("Hidden", 1);
-            var toolbar = "{" + Guid.NewGuid() + "}";
+            var toolbar = NewClsid();
             using (var key = Key(Registry.LocalMachine, @"Software\Classes\CLSID\" + toolbar)) key.SetValue(string.Empty, "Toolbar" + toolbar);
             using (var key = Registry.LocalMachine.CreateSubKey(Toolbar)) key.SetValue(toolbar, string.Empty);
 

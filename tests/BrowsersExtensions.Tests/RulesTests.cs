@@ -21,12 +21,18 @@ namespace BrowsersExtensions.Tests
         {
             var subKey = @"Software\BrowsersExtensionsTests-" + Guid.NewGuid();
             using (var key = Registry.CurrentUser.CreateSubKey(subKey + @"\Key")) key.SetValue("Value", "1");
+            try
+            {
+                FileCleanerCom.Instance.DeleteRegistryValue("HKEY_CURRENT_USER", subKey + @"\Key", "Value", false);
+                using (var key = Registry.CurrentUser.OpenSubKey(subKey + @"\Key")) Assert.Empty(key.GetValueNames());
 
-            FileCleanerCom.Instance.DeleteRegistryValue("HKEY_CURRENT_USER", subKey + @"\Key", "Value", false);
-            using (var key = Registry.CurrentUser.OpenSubKey(subKey + @"\Key")) Assert.Empty(key.GetValueNames());
-
-            FileCleanerCom.Instance.DeleteRegistrySubKeyTree("CurrentUser", subKey, false);
-            Assert.Null(Registry.CurrentUser.OpenSubKey(subKey));
+                FileCleanerCom.Instance.DeleteRegistrySubKeyTree("CurrentUser", subKey, false);
+                Assert.Null(Registry.CurrentUser.OpenSubKey(subKey));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(subKey, false);
+            }
         }
 
         [Fact]
