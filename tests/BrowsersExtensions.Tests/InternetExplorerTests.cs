@@ -52,13 +52,13 @@ namespace BrowsersExtensions.Tests
             using (var key = root.OpenSubKey(path)) return key != null;
         }
 
-        // An add-on as its installer leaves it: its folder, its CLSID, its Ext\Stats entry and its uninstall entry.
         private string NewClsid()
         {
             _clsids.Add("{" + Guid.NewGuid() + "}");
             return _clsids.Last();
         }
 
+        // An add-on as its installer leaves it: its folder, its CLSID, its Ext\Stats entry and its uninstall entry.
         private string AddOn(string name, int type)
         {
             var clsid = NewClsid();
