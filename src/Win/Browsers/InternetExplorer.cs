@@ -1016,7 +1016,7 @@ namespace BrowsersExtensions.Browsers
                                 new[] { '\n' },
                                 StringSplitOptions.RemoveEmptyEntries).Select(
                                     usersKey =>
-                                    new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKey, clsId)));
+                                    new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKey, clsId, string.Empty)));
 
                     keysToRemove.AddRange(
                         FileCleanerCom.Instance.GetUsersRegistryKeysByPath(
@@ -1024,7 +1024,7 @@ namespace BrowsersExtensions.Browsers
                                 new[] { '\n' },
                                 StringSplitOptions.RemoveEmptyEntries).Select(
                                     usersKey =>
-                                    new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKey, clsId)));
+                                    new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKey, clsId, string.Empty)));
 
                     keysToRemove.AddRange(
                         FileCleanerCom.Instance.GetUsersRegistryKeysByPath(
@@ -1032,7 +1032,7 @@ namespace BrowsersExtensions.Browsers
                                 new[] { '\n' },
                                 StringSplitOptions.RemoveEmptyEntries).Select(
                                     usersKey =>
-                                    new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKey, clsId)));
+                                    new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKey, clsId, string.Empty)));
                 }
             }
             else
@@ -2418,7 +2418,7 @@ namespace BrowsersExtensions.Browsers
 
             if (FileCleanerCom.IsNeedAdminRights())
             {
-                foreach (var exeFile in exeFiles)
+                foreach (var exeFile in files)
                 {
                     if (File.Exists(exeFile))
                     {
