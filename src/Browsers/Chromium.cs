@@ -73,7 +73,7 @@ namespace BrowsersExtensions.Browsers
                 if (versionDirs.Length == 0) continue;
 
                 // Sort version folders and pick the highest one
-                var latestVersionDir = versionDirs.OrderByDescending(p => p).First();
+                var latestVersionDir = versionDirs.OrderByDescending(p => Version.TryParse(Path.GetFileName(p).Split('_')[0], out var v) ? v : new Version()).ThenByDescending(p => p).First();
                 var manifestPath = Path.Combine(latestVersionDir, "manifest.json");
 
                 if (!File.Exists(manifestPath)) continue;

@@ -16,6 +16,7 @@ namespace BrowsersExtensions.Tests
         private const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         private const string ApprovedExtensions = @"Software\Microsoft\Internet Explorer\Approved Extensions";
         private const string Toolbar = @"Software\Microsoft\Internet Explorer\Toolbar";
+        private const string Toolbar64 = @"Software\Wow6432Node\Microsoft\Internet Explorer\Toolbar";
 
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "BrowsersExtensionsTests-" + Guid.NewGuid());
         private readonly List<KeyValuePair<RegistryKey, string>> _keys = new List<KeyValuePair<RegistryKey, string>>();
@@ -31,11 +32,13 @@ namespace BrowsersExtensions.Tests
             foreach (var key in _keys) key.Key.DeleteSubKeyTree(key.Value, false);
             using (var approved = Registry.CurrentUser.OpenSubKey(ApprovedExtensions, true))
             using (var toolbar = Registry.LocalMachine.OpenSubKey(Toolbar, true))
+            using (var toolbar64 = Registry.LocalMachine.OpenSubKey(Toolbar64, true))
             {
                 foreach (var clsid in _clsids)
                 {
                     approved?.DeleteValue(clsid, false);
                     toolbar?.DeleteValue(clsid, false);
+                    toolbar64?.DeleteValue(clsid, false);
                 }
             }
             Directory.Delete(_folder, true);
@@ -82,14 +85,23 @@ namespace BrowsersExtensions.Tests
             var addOn = AddOn("Addon", 3);
             var hidden = AddOn("Hidden", 1);
             var toolbar = NewClsid();
-            using (var key = Key(Registry.LocalMachine, @"Software\Classes\CLSID\" + toolbar)) key.SetValue(string.Empty, "Toolbar" + toolbar);
+            var nameless = NewClsid();
             using (var key = Registry.LocalMachine.CreateSubKey(Toolbar)) key.SetValue(toolbar, string.Empty);
+            // A toolbar whose CLSID key has no name hides none of the others, such as those of Ext\Settings.
+            foreach (var node in new[] { @"Software\", @"Software\Wow6432Node\" })
+            {
+                using (var key = Key(Registry.LocalMachine, node + @"Classes\CLSID\" + toolbar)) key.SetValue(string.Empty, "Toolbar" + toolbar);
+                Key(Registry.LocalMachine, node + @"Classes\CLSID\" + nameless).Dispose();
+                using (var key = Registry.LocalMachine.CreateSubKey(node + @"Microsoft\Internet Explorer\Toolbar")) key.SetValue(nameless, string.Empty);
+            }
+            Key(Registry.CurrentUser, Settings + toolbar).Dispose();
 
             var extensions = InternetExplorer.GetExtensions().ToList();
 
             Assert.Contains(extensions, e => e.Id == addOn && e.Name == "Addon" + addOn && e.Descriptor == string.Empty);
             Assert.Contains(extensions, e => e.Id == Toolbar && e.Name == "Toolbar" + toolbar && e.Descriptor == toolbar);
             Assert.DoesNotContain(extensions, e => e.Name == "Hidden" + hidden);
+            Assert.Equal(2, extensions.Count(e => e.Id == Settings.TrimEnd('\\') && e.Descriptor == toolbar));
         }
 
         [Fact]
@@ -117,6 +129,25 @@ namespace BrowsersExtensions.Tests
             Assert.False(Exists(Registry.LocalMachine, Uninstall + addOn));
             using (var key = Registry.CurrentUser.OpenSubKey(ApprovedExtensions)) Assert.DoesNotContain(addOn, key.GetValueNames());
             Assert.Contains(InternetExplorer.GetExtensions(), e => e.Id == other);
+        }
+
+        [Fact]
+        public void RemoveExtensionKeepsTheFolderOfAMicrosoftServer()
+        {
+            var toolbar = NewClsid();
+            var folder = Path.Combine(_folder, "Microsoft Shared");
+            Directory.CreateDirectory(folder);
+            using (var key = Key(Registry.LocalMachine, @"Software\Classes\CLSID\" + toolbar))
+            {
+                key.SetValue(string.Empty, "Toolbar" + toolbar);
+                key.CreateSubKey("InprocServer32").SetValue(string.Empty, Path.Combine(folder, "toolbar.dll"));
+            }
+            using (var key = Registry.LocalMachine.CreateSubKey(Toolbar)) key.SetValue(toolbar, string.Empty);
+
+            InternetExplorer.RemoveExtension(InternetExplorer.GetExtensions().First(e => e.Descriptor == toolbar));
+
+            Assert.True(Directory.Exists(folder));
+            using (var key = Registry.LocalMachine.OpenSubKey(Toolbar)) Assert.DoesNotContain(toolbar, key.GetValueNames());
         }
     }
 #pragma warning restore 618

@@ -108,7 +108,7 @@ namespace BrowsersExtensions.Browsers
             using (RegistryKey node32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             using (RegistryKey keyClsid = node32.OpenSubKey(string.Format(@"Software\Classes\CLSID\{0}", clsid)))
             {
-                return keyClsid == null ? string.Empty : keyClsid.GetValue(string.Empty).ToString();
+                return keyClsid == null ? string.Empty : Convert.ToString(keyClsid.GetValue(string.Empty));
             }
         }
 
@@ -227,7 +227,7 @@ namespace BrowsersExtensions.Browsers
             using (RegistryKey node32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             using (RegistryKey keyClsid = node32.OpenSubKey(string.Format(@"Software\Wow6432Node\Classes\CLSID\{0}", clsid)))
             {
-                return keyClsid == null ? string.Empty : keyClsid.GetValue(string.Empty).ToString();
+                return keyClsid == null ? string.Empty : Convert.ToString(keyClsid.GetValue(string.Empty));
             }
         }
 
@@ -256,7 +256,7 @@ namespace BrowsersExtensions.Browsers
                 try
                 {
                     var directory = Path.GetDirectoryName(path);
-                    if (!string.IsNullOrEmpty(directory) && Directory.Exists(directory) && !IsSpecialFolder(directory) && !directory.Contains(MozillaFirefox.AppDataFolderPath) && !directories.Contains(directory)) directories.Add(directory);
+                    if (!string.IsNullOrEmpty(directory) && Directory.Exists(directory) && !IsSpecialFolder(directory) && directory.IndexOf(MozillaFirefox.AppDataFolderPath, StringComparison.OrdinalIgnoreCase) < 0 && !directories.Contains(directory)) directories.Add(directory);
                 }
                 catch
                 {
@@ -517,7 +517,7 @@ namespace BrowsersExtensions.Browsers
                                 new RegistryKeyRemove(
                                     RegistryHive.LocalMachine,
                                     RegistryView.Default,
-                                    @"TypeLib\" + subKeyName));
+                                    @"SOFTWARE\Classes\TypeLib\" + subKeyName));
                         }
                     }
                 }
@@ -538,7 +538,7 @@ namespace BrowsersExtensions.Browsers
                                     new RegistryKeyRemove(
                                         RegistryHive.LocalMachine,
                                         RegistryView.Registry32,
-                                        @"TypeLib\" + subKeyName));
+                                        @"SOFTWARE\Classes\TypeLib\" + subKeyName));
                             }
                         }
                     }
@@ -649,7 +649,7 @@ namespace BrowsersExtensions.Browsers
                                                 new RegistryKeyRemove(
                                                     RegistryHive.LocalMachine,
                                                     RegistryView.Default,
-                                                    @"TypeLib\" + subKeyName + @"\1.0\0\win32",
+                                                    @"SOFTWARE\Classes\TypeLib\" + subKeyName + @"\1.0\0\win32",
                                                     subKeyName));
                                         }
                                     }
@@ -687,7 +687,7 @@ namespace BrowsersExtensions.Browsers
                                                     new RegistryKeyRemove(
                                                         RegistryHive.LocalMachine,
                                                         RegistryView.Registry32,
-                                                        @"TypeLib\" + subKeyName + @"\1.0\0\win32",
+                                                        @"SOFTWARE\Classes\TypeLib\" + subKeyName + @"\1.0\0\win32",
                                                         subKeyName));
                                             }
                                         }
@@ -1192,7 +1192,7 @@ namespace BrowsersExtensions.Browsers
                                     new RegistryKeyRemove(
                                         RegistryHive.LocalMachine,
                                         RegistryView.Default,
-                                        @"Software\Microsoft\Windows\CurrentVersion\Ext\Settings\" + subKeyName));
+                                        @"SOFTWARE\Microsoft\Internet Explorer\Extension Compatibility\" + subKeyName));
                             }
                         }
                     }
@@ -1304,7 +1304,7 @@ namespace BrowsersExtensions.Browsers
                                         new RegistryKeyRemove(
                                             RegistryHive.LocalMachine,
                                             RegistryView.Registry32,
-                                            @"Software\Microsoft\Windows\CurrentVersion\Ext\Settings\" + subKeyName));
+                                            @"SOFTWARE\Microsoft\Internet Explorer\Extension Compatibility\" + subKeyName));
                                 }
                             }
                         }
@@ -1455,7 +1455,7 @@ namespace BrowsersExtensions.Browsers
                     }
                 }
 
-                using (RegistryKey upgradeCodesKey = classesRoot.OpenSubKey(@"Installer\Features\UpgradeCodes"))
+                using (RegistryKey upgradeCodesKey = classesRoot.OpenSubKey(@"Installer\UpgradeCodes"))
                 {
                     if (upgradeCodesKey != null)
                     {
@@ -1473,7 +1473,7 @@ namespace BrowsersExtensions.Browsers
                                                 new RegistryKeyRemove(
                                                     RegistryHive.ClassesRoot,
                                                     RegistryView.Default,
-                                                    @"Installer\Features\UpgradeCodes\" + subKeyName, valueName, string.Empty));
+                                                    @"Installer\UpgradeCodes\" + subKeyName, valueName, string.Empty));
                                         }
                                     }
                                 }
@@ -2097,7 +2097,7 @@ namespace BrowsersExtensions.Browsers
                                     usersKeys => new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKeys)));
                     keysToRemove.AddRange(
                         FileCleanerCom.Instance.GetUsersRegistryKeysByPath(
-                            @"Software\Microsoft\Installer\Features\" + productId).Split(
+                            @"Software\Microsoft\Installer\Products\" + productId).Split(
                                 new[] { '\n' },
                                 StringSplitOptions.RemoveEmptyEntries).Select(
                                     usersKeys => new RegistryKeyRemove(RegistryHive.Users, RegistryView.Default, usersKeys)));
@@ -2509,7 +2509,7 @@ namespace BrowsersExtensions.Browsers
             path = GetPathFromClsid(
                 RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default),
                 @"SOFTWARE\Classes\CLSID\" + id);
-            if (!string.IsNullOrEmpty(path) && !paths.Contains(path)) paths.Add(path);
+            if (!string.IsNullOrEmpty(path) && !path.Contains("Microsoft") && !paths.Contains(path)) paths.Add(path);
 
             if (Environment.Is64BitProcess)
             {
@@ -2702,8 +2702,8 @@ namespace BrowsersExtensions.Browsers
                                                                                 publisher.ToString() ==
                                                                                 "Microsoft Corporation") continue;
                                                                             return
-                                                                                installPropertiesKey.GetValue(
-                                                                                    "DisplayName").ToString();
+                                                                                Convert.ToString(installPropertiesKey.GetValue(
+                                                                                    "DisplayName"));
                                                                         }
                                                                     }
 
@@ -2796,8 +2796,8 @@ namespace BrowsersExtensions.Browsers
                                                                                 publisher.ToString() ==
                                                                                 "Microsoft Corporation") continue;
                                                                             return
-                                                                                installPropertiesKey.GetValue(
-                                                                                    "DisplayName").ToString();
+                                                                                Convert.ToString(installPropertiesKey.GetValue(
+                                                                                    "DisplayName"));
                                                                         }
                                                                     }
 
@@ -2964,7 +2964,7 @@ namespace BrowsersExtensions.Browsers
                 };
             }
 
-            return _specialFolders.Contains(path);
+            return _specialFolders.Contains(path, StringComparer.OrdinalIgnoreCase);
         }
 
         private static void SetCPUTypeForBrowserExtentions(List<BrowserExtension> extentions, string cPUType)
