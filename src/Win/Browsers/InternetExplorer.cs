@@ -105,8 +105,8 @@ namespace BrowsersExtensions.Browsers
 
         private static string GetProductNameByClsidWin8x86(string clsid)
         {
-            using (RegistryKey node32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
-            using (RegistryKey keyClsid = node32.OpenSubKey(string.Format(@"Software\Classes\CLSID\{0}", clsid)))
+            using (RegistryKey localMachineRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+            using (RegistryKey keyClsid = localMachineRoot.OpenSubKey(string.Format(@"Software\Classes\CLSID\{0}", clsid)))
             {
                 return keyClsid == null ? string.Empty : Convert.ToString(keyClsid.GetValue(string.Empty));
             }
@@ -224,8 +224,8 @@ namespace BrowsersExtensions.Browsers
 
         private static string GetProductNameByClsid(string clsid)
         {
-            using (RegistryKey node32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
-            using (RegistryKey keyClsid = node32.OpenSubKey(string.Format(@"Software\Wow6432Node\Classes\CLSID\{0}", clsid)))
+            using (RegistryKey localMachineRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+            using (RegistryKey keyClsid = localMachineRoot.OpenSubKey(string.Format(@"Software\Wow6432Node\Classes\CLSID\{0}", clsid)))
             {
                 return keyClsid == null ? string.Empty : Convert.ToString(keyClsid.GetValue(string.Empty));
             }
@@ -1549,9 +1549,9 @@ namespace BrowsersExtensions.Browsers
                 }
             }
 
-            using (RegistryKey classesRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+            using (RegistryKey localMachineRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             {
-                using (RegistryKey featuresKey = classesRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Features"))
+                using (RegistryKey featuresKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Features"))
                 {
                     if (featuresKey != null)
                     {
@@ -1569,7 +1569,7 @@ namespace BrowsersExtensions.Browsers
                     }
                 }
 
-                using (RegistryKey productsKey = classesRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Products"))
+                using (RegistryKey productsKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Products"))
                 {
                     if (productsKey != null)
                     {
@@ -1587,7 +1587,7 @@ namespace BrowsersExtensions.Browsers
                     }
                 }
 
-                using (RegistryKey userDataKey = classesRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
+                using (RegistryKey userDataKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
                 {
                     if (userDataKey != null)
                     {
@@ -1630,7 +1630,7 @@ namespace BrowsersExtensions.Browsers
                     }
                 }
 
-                using (RegistryKey upgradeCodesKey = classesRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\UpgradeCodes"))
+                using (RegistryKey upgradeCodesKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\UpgradeCodes"))
                 {
                     if (upgradeCodesKey != null)
                     {
@@ -1657,7 +1657,7 @@ namespace BrowsersExtensions.Browsers
                     }
                 }
 
-                using (RegistryKey upgradeCodesKey = classesRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes"))
+                using (RegistryKey upgradeCodesKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes"))
                 {
                     if (upgradeCodesKey != null)
                     {
@@ -1684,7 +1684,7 @@ namespace BrowsersExtensions.Browsers
                     }
                 }
 
-                using (RegistryKey userDataKey = classesRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
+                using (RegistryKey userDataKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
                 {
                     if (userDataKey != null)
                     {
@@ -1721,9 +1721,9 @@ namespace BrowsersExtensions.Browsers
 
             if (Environment.Is64BitProcess)
             {
-                using (RegistryKey classesRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
+                using (RegistryKey localMachineRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
                 {
-                    using (RegistryKey featuresKey = classesRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Features"))
+                    using (RegistryKey featuresKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Features"))
                     {
                         if (featuresKey != null)
                         {
@@ -1741,7 +1741,7 @@ namespace BrowsersExtensions.Browsers
                         }
                     }
 
-                    using (RegistryKey productsKey = classesRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Products"))
+                    using (RegistryKey productsKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\Products"))
                     {
                         if (productsKey != null)
                         {
@@ -1761,7 +1761,7 @@ namespace BrowsersExtensions.Browsers
 
                     using (
                         RegistryKey userDataKey =
-                            classesRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
+                            localMachineRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
                     {
                         if (userDataKey != null)
                         {
@@ -1805,7 +1805,7 @@ namespace BrowsersExtensions.Browsers
                         }
                     }
 
-                    using (RegistryKey upgradeCodesKey = classesRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\UpgradeCodes"))
+                    using (RegistryKey upgradeCodesKey = localMachineRoot.OpenSubKey(@"SOFTWARE\Classes\Installer\UpgradeCodes"))
                     {
                         if (upgradeCodesKey != null)
                         {
@@ -1834,7 +1834,7 @@ namespace BrowsersExtensions.Browsers
 
                     using (
                         RegistryKey upgradeCodesKey =
-                            classesRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes"))
+                            localMachineRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UpgradeCodes"))
                     {
                         if (upgradeCodesKey != null)
                         {
@@ -1864,7 +1864,7 @@ namespace BrowsersExtensions.Browsers
 
                     using (
                         RegistryKey userDataKey =
-                            classesRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
+                            localMachineRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData"))
                     {
                         if (userDataKey != null)
                         {
@@ -2544,8 +2544,8 @@ namespace BrowsersExtensions.Browsers
 
                 if (string.IsNullOrEmpty(extensionName))
                 {
-                    using (RegistryKey currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
-                    using (RegistryKey uninstallKey = currentUserKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
+                    using (RegistryKey localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
+                    using (RegistryKey uninstallKey = localMachineKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
                     {
                         if (uninstallKey != null)
                         {
@@ -3013,28 +3013,28 @@ namespace BrowsersExtensions.Browsers
             {
                 try
                 {
-                    using (RegistryKey classesRoot = RegistryKey.OpenBaseKey(_registryHive, _registryView))
+                    using (RegistryKey rootKey = RegistryKey.OpenBaseKey(_registryHive, _registryView))
                     {
                         if (FileCleanerCom.IsNeedAdminRights())
                         {
                             if (string.IsNullOrEmpty(_value))
                             {
-                                FileCleanerCom.Instance.DeleteRegistrySubKeyTree(classesRoot.Name, _subKey, _registryView == RegistryView.Registry32);
+                                FileCleanerCom.Instance.DeleteRegistrySubKeyTree(rootKey.Name, _subKey, _registryView == RegistryView.Registry32);
                             }
                             else
                             {
-                                FileCleanerCom.Instance.DeleteRegistryValue(classesRoot.Name, _subKey, _value, _registryView == RegistryView.Registry32);
+                                FileCleanerCom.Instance.DeleteRegistryValue(rootKey.Name, _subKey, _value, _registryView == RegistryView.Registry32);
                             }
                         }
                         else
                         {
                             if (string.IsNullOrEmpty(_value))
                             {
-                                classesRoot.DeleteSubKeyTree(_subKey, false);
+                                rootKey.DeleteSubKeyTree(_subKey, false);
                             }
                             else
                             {
-                                using (RegistryKey subKey = classesRoot.OpenSubKey(_subKey, true))
+                                using (RegistryKey subKey = rootKey.OpenSubKey(_subKey, true))
                                 {
                                     if (subKey != null)
                                     {
