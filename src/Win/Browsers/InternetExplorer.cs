@@ -273,7 +273,7 @@ namespace BrowsersExtensions.Browsers
 
             var typeLibsByDirectories = GetTypeLibByDirectories(directories);
 
-            var interpaceByClsIds = GetInterfacesByClsIds(typeLibsByDirectories.Select(registryKeyRemove => registryKeyRemove.Info).Distinct().ToList());
+            var interfacesByTypeLibs = GetInterfacesByTypeLibs(typeLibsByDirectories.Select(registryKeyRemove => registryKeyRemove.Info).Distinct().ToList());
 
             var extensionKeys = GetExtensionKeys(idsWithoutDuplicates, directories);
 
@@ -283,7 +283,7 @@ namespace BrowsersExtensions.Browsers
             allKeyRemove.AddRange(clsidsByDirectories);
             allKeyRemove.AddRange(typeLibsByClsIds);
             allKeyRemove.AddRange(typeLibsByDirectories);
-            allKeyRemove.AddRange(interpaceByClsIds);
+            allKeyRemove.AddRange(interfacesByTypeLibs);
             allKeyRemove.AddRange(extensionKeys);
             allKeyRemove.AddRange(uninstallKeys);
 
@@ -705,7 +705,7 @@ namespace BrowsersExtensions.Browsers
             return keysToRemove;
         }
 
-        private static IEnumerable<RegistryKeyRemove> GetInterfacesByClsIds(IEnumerable<string> typeLibs)
+        private static IEnumerable<RegistryKeyRemove> GetInterfacesByTypeLibs(IEnumerable<string> typeLibs)
         {
             var keysToRemove = new List<RegistryKeyRemove>();
 
@@ -2967,9 +2967,9 @@ namespace BrowsersExtensions.Browsers
             return _specialFolders.Contains(path, StringComparer.OrdinalIgnoreCase);
         }
 
-        private static void SetCPUTypeForBrowserExtentions(List<BrowserExtension> extentions, string cPUType)
+        private static void SetCPUTypeForBrowserExtentions(List<BrowserExtension> extentions, string cpuType)
         {
-            extentions.ForEach(x => x.CPUType = cPUType);
+            extentions.ForEach(x => x.CPUType = cpuType);
         }
 
         private class RegistryKeyRemove
