@@ -65,11 +65,11 @@ namespace BrowsersExtensions.Browsers
             string extRoot = Path.Combine(ProfilePath, "Extensions");
             if (!Directory.Exists(extRoot)) return exts;
 
-            foreach (string extId in Directory.GetDirectories(extRoot))
+            foreach (string extDir in Directory.GetDirectories(extRoot))
             {
-                string ceId = Path.GetFileName(extId);
+                string extId = Path.GetFileName(extDir);
                 // Each extension may have multiple version folders, pick the latest
-                var versionDirs = Directory.GetDirectories(extId);
+                var versionDirs = Directory.GetDirectories(extDir);
                 if (versionDirs.Length == 0) continue;
 
                 // Sort version folders and pick the highest one
@@ -90,7 +90,7 @@ namespace BrowsersExtensions.Browsers
                     if (name.StartsWith("__MSG_")) name = ResolveLocalizedString(latestVersionDir, defaultLocale, name);
                     if (description.StartsWith("__MSG_")) description = ResolveLocalizedString(latestVersionDir, defaultLocale, description);
 
-                    exts.Add(new BrowserExtension(ceId, name, bi.Browser, description + "(" + version + ")", latestVersionDir));
+                    exts.Add(new BrowserExtension(extId, name, bi.Browser, description + "(" + version + ")", latestVersionDir));
                 }
                 catch { continue; }
             }
@@ -102,7 +102,7 @@ namespace BrowsersExtensions.Browsers
         {
             List<BrowserExtension> list = new List<BrowserExtension>();
 
-            // 1. Get the list of all Chromium browser profile folders
+            // Get the list of all Chromium browser profile folders
             foreach (string dir in GetProfileFolders(bi)) // e.g., Default, Profile 1
             {
                 list.AddRange(FindExtensions(bi, dir));
@@ -132,7 +132,7 @@ namespace BrowsersExtensions.Browsers
 
             string extensionFolder = Path.Combine(profilePath, "Extensions", extensionId);
             string preferencesPath = Path.Combine(profilePath, "Preferences");
-            string secureTimestampedPreferencesPath = Path.Combine(profilePath, "Secure Preferences");
+            string securePreferencesPath = Path.Combine(profilePath, "Secure Preferences");
 
             if (Directory.Exists(extensionFolder))
             {
@@ -149,9 +149,9 @@ namespace BrowsersExtensions.Browsers
                 RemoveExtensionFromJsonFile(preferencesPath, extensionId, bi.JsonSettings);
             }
 
-            if (File.Exists(secureTimestampedPreferencesPath))
+            if (File.Exists(securePreferencesPath))
             {
-                RemoveExtensionFromJsonFile(secureTimestampedPreferencesPath, extensionId, bi.JsonSettings);
+                RemoveExtensionFromJsonFile(securePreferencesPath, extensionId, bi.JsonSettings);
             }
         }
         private static void RemoveExtensionFromJsonFile(string filePath, string extensionId, string jsonSettings)
