@@ -2522,15 +2522,15 @@ namespace BrowsersExtensions.Browsers
             return paths;
         }
 
-        private static string GetExtensionName(List<string> path)
+        private static string GetExtensionName(List<string> paths)
         {
-            if (path.Count > 0)
+            if (paths.Count > 0)
             {
                 var extensionName = string.Empty;
 
                 var directories = new List<string>();
 
-                foreach (var p in path)
+                foreach (var p in paths)
                 {
                     try
                     {
@@ -2686,7 +2686,7 @@ namespace BrowsersExtensions.Browsers
                                                             foreach (var componentsValueName in componentsSubKey.GetValueNames())
                                                             {
                                                                 var value = componentsSubKey.GetValue(componentsValueName);
-                                                                if (value != null && path.Contains(value.ToString()))
+                                                                if (value != null && paths.Contains(value.ToString()))
                                                                 {
                                                                     using (
                                                                         RegistryKey installPropertiesKey =
@@ -2780,7 +2780,7 @@ namespace BrowsersExtensions.Browsers
                                                             {
                                                                 var value = componentsSubKey.GetValue(
                                                                     componentsValueName);
-                                                                if (value != null && path.Contains(value.ToString()))
+                                                                if (value != null && paths.Contains(value.ToString()))
                                                                 {
                                                                     using (
                                                                         RegistryKey installPropertiesKey =
